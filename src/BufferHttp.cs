@@ -1,0 +1,74 @@
+using System;
+using System.Text;
+
+namespace GALRIVIO.JsonWebService
+{
+    /// <summary>
+    /// Class to process string in buffer array.
+    /// </summary>
+    public class BufferHttp
+    {
+        public const int BufferSize = 61440; //60k
+        public int Head;
+        public int Length;
+
+        public int Remains{
+            get{
+                return Length - Head;
+            }
+        }
+
+        public byte[] Buffer = new byte[BufferSize];
+        public void ResetHead()
+        {
+            Head = 0;
+        }
+
+        /// <summary>
+        /// Set header and lenth to 0.
+        /// </summary>
+        public void Clear()
+        {
+            Head = 0;
+            Length = 0;
+        }
+
+        /// <summary>
+        /// Read the next line
+        /// </summary>
+        /// <returns></returns>
+        public string ReadLine()
+        {
+            if (Head == Length) return null; // there is nothing to read.
+            int start = Head;
+            while (Buffer[Head] != 13 && Head < Length)
+            {
+                Head++;
+            }
+            string line = Encoding.UTF8.GetString(Buffer, start, Head - start);
+            Head++; //get \n out
+            if (Buffer[Head] == 10) Head++;
+            return line;
+        }
+
+        /// <summary>
+        /// Resd from head to the last.
+        /// </summary>
+        /// <returns>Everything from Head to Length</returns>
+        public string ReadToEnd()
+        {
+            if (Head == Length) return null;
+            string line = Encoding.UTF8.GetString(Buffer, Head, Length - Head);
+            Head = Length;
+            return line;
+        }
+    }
+
+    /// <summary>
+    /// Interface for export request project
+    /// </summary>
+    public interface IProcessRequest
+    {
+        bool Process(MyHttpRequest request);
+    }
+}
