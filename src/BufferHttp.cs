@@ -41,13 +41,13 @@ namespace GALRIVIO.JsonWebService
         {
             if (Head == Length) return null; // there is nothing to read.
             int start = Head;
-            while (Buffer[Head] != 13 && Head < Length)
+            while (Head < Length && Buffer[Head] != 13 && Buffer[Head] != 10)
             {
                 Head++;
             }
             string line = Encoding.UTF8.GetString(Buffer, start, Head - start);
-            Head++; //get \n out
-            if (Buffer[Head] == 10) Head++;
+            if (Head < Length && Buffer[Head] == 13) Head++; //get \r out
+            if (Head < Length && Buffer[Head] == 10) Head++; //get \n out
             return line;
         }
 

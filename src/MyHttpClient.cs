@@ -47,9 +47,10 @@ namespace GALRIVIO.JsonWebService
             sb.Append(" ");
             sb.Append(uri);
             sb.Append(" ");
-            sb.AppendLine(" HTTP/"+HTTPVersion);
-            sb.Append("Keep-Alive: ");
-            sb.AppendLine(KeepAlive?"True":"False");
+            sb.AppendLine("HTTP/"+HTTPVersion);
+            sb.Append("Connection: ");
+            sb.AppendLine(KeepAlive?"Keep-Alive":"Close");
+            if(! string.IsNullOrEmpty(Content)) sb.AppendLine("Content-Length: " + Encoding.UTF8.GetByteCount(Content));
             sb.AppendLine("");
             if(! string.IsNullOrEmpty(Content)) sb.Append(Content);
             Tools.log("Convert to byte");
