@@ -84,6 +84,7 @@ namespace GALRIVIO.JsonWebService
                     buff.Length += size;
                 }else{
                     Tools.log("Waiting ...");
+                    if (Client.Client.Poll(0, SelectMode.SelectRead) && Client.Available == 0) Client.Close(); // the other side has closed
                 }
             }
 

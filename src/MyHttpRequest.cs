@@ -109,6 +109,7 @@ namespace GALRIVIO.JsonWebService
                 {
                     Thread.Sleep(1);// waiting until read bytes
                     nws.Write(buff.Buffer, 0, 0);
+                    if (Client.Client.Poll(0, SelectMode.SelectRead) && Client.Available == 0) Client.Close(); // the other side has closed
                 }
             }
             Tools.log("After read stream");

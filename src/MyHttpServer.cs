@@ -36,6 +36,7 @@ namespace GALRIVIO.JsonWebService
             if(processor == null)
                 throw new Exception("Processor class must be provided.");
             run = true;
+            serverRunning = true;
             theProcessor = processor;
             runner = new Thread(ThreadRunner);
             runner.Start(port);
