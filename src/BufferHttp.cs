@@ -52,6 +52,15 @@ namespace GALRIVIO.JsonWebService
         }
 
         /// <summary>
+        /// True when the buffer holds an empty line, the end of the headers.
+        /// </summary>
+        public bool HasEmptyLine()
+        {
+            string text = Encoding.UTF8.GetString(Buffer, 0, Length);
+            return text.Contains("\n\r\n") || text.Contains("\n\n");
+        }
+
+        /// <summary>
         /// Resd from head to the last.
         /// </summary>
         /// <returns>Everything from Head to Length</returns>

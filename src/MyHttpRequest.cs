@@ -94,14 +94,14 @@ namespace GALRIVIO.JsonWebService
             }
             catch{}
             buff.Length += size;
-            // Waiting next
-            while (size == 0 && Client.Connected)
+            // Waiting next, until the empty line that ends the headers
+            while (!buff.HasEmptyLine() && buff.Length < BufferHttp.BufferSize && Client.Connected)
             {
                 if (nws.DataAvailable)
                 {
                     try
                     {
-                        size = nws.Read(buff.Buffer, 0, BufferHttp.BufferSize);
+                        size = nws.Read(buff.Buffer, buff.Length, BufferHttp.BufferSize - buff.Length);
                     }catch{}
                     buff.Length += size;
                 }
@@ -143,14 +143,16 @@ namespace GALRIVIO.JsonWebService
                     //Waiting for replaing buffer
                     size = 0;
                     nws.ReadTimeout = 1000;
+                    if (buff.Head + conLength > buff.Buffer.Length) Array.Resize(ref buff.Buffer, buff.Head + conLength);
                     do{
                         try
                         {
                             if ( nws.DataAvailable )
                             {
-                                size = nws.Read(buff.Buffer, buff.Length, BufferHttp.BufferSize - buff.Length);
+                                size = nws.Read(buff.Buffer, buff.Length, buff.Buffer.Length - buff.Length);
                                 buff.Length += size;
                             }
+                            else if (conLength > buff.Remains && Client.Client.Poll(0, SelectMode.SelectRead) && Client.Available == 0) Client.Close(); // the other side has closed
                         }catch(Exception e) {
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console.WriteLine("MyHttpRequest: EXCEPTION WHEN LOADING CONTENT");

@@ -21,7 +21,7 @@ namespace GALRIVIO.JsonWebService
     /// </summary>
     public class AdminServer : IDisposable
     {
-        private static bool serverRunning = true;
+        private bool serverRunning = true;
         private static Hashtable FileBuffer = new Hashtable();
         private Thread runner;
         private bool run;
@@ -36,7 +36,6 @@ namespace GALRIVIO.JsonWebService
             if(processor == null)
                 throw new Exception("Processor class must be provided.");
             run = true;
-            serverRunning = true;
             theProcessor = processor;
             runner = new Thread(ThreadRunner);
             runner.Start(port);
@@ -74,7 +73,7 @@ namespace GALRIVIO.JsonWebService
             }
         }
 
-        private static void Process(object par)
+        private void Process(object par)
         {
             object[] parm = (object[])par;
             TcpClient client = (TcpClient)parm[0];
@@ -119,7 +118,7 @@ namespace GALRIVIO.JsonWebService
                                         if (FileBuffer.ContainsKey(resourceName)) content = (byte[])FileBuffer[resourceName];
                                         else
                                         {
-                                            using (FileStream rsr = new FileStream(resourceName, FileMode.Open))
+                                            using (FileStream rsr = new FileStream(resourceName, FileMode.Open, FileAccess.Read))
                                             {
                                                 long length = rsr.Length;
                                                 content = new byte[length];
@@ -147,12 +146,13 @@ namespace GALRIVIO.JsonWebService
                                     long to = -1;
                                     if (!string.IsNullOrEmpty(rangeHeader))
                                     {
-                                        if (rangeHeader.Substring(0, 6).ToUpper() == "BYTES=")
+                                        if (rangeHeader.ToUpper().StartsWith("BYTES="))
                                             rangeHeader = rangeHeader.Substring(6);
                                         if (rangeHeader.StartsWith("-"))
                                         {
                                             string[] hs = rangeHeader.Split('-');
-                                            long.TryParse(hs[1], out to);
+                                            long.TryParse(hs[1], out from);
+                                            from = Math.Max(0, content.Length - from); // "-N" asks for the last N bytes
                                         }
                                         else if (rangeHeader.EndsWith("-"))
                                         {
@@ -163,7 +163,7 @@ namespace GALRIVIO.JsonWebService
                                         {
                                             string[] hs = rangeHeader.Split('-');
                                             long.TryParse(hs[0], out from);
-                                            long.TryParse(hs[1], out to);
+                                            if (long.TryParse(hs[1], out to)) to++; // the last byte is included
                                         }
                                         else // string is unknow we except.
                                         {

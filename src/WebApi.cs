@@ -16,9 +16,11 @@ namespace GALRIVIO.JsonWebService
         {
             WebRequest myWebRequest = WebRequest.Create(ServerAddress + uri);
             myWebRequest.Method = "GET";
-            WebResponse myWebResponse = myWebRequest.GetResponse();
-            StreamReader myStreamReader = new StreamReader(myWebResponse.GetResponseStream());
-            return myStreamReader.ReadToEnd();
+            using (WebResponse myWebResponse = myWebRequest.GetResponse())
+            using (StreamReader myStreamReader = new StreamReader(myWebResponse.GetResponseStream()))
+            {
+                return myStreamReader.ReadToEnd();
+            }
         }
 
         protected string ExecHttpPost(string uri, string data)
@@ -31,6 +33,7 @@ namespace GALRIVIO.JsonWebService
             Stream requestStream = request.GetRequestStream();
             byte[] postBuffer = System.Text.Encoding.UTF8.GetBytes(data);
             requestStream.Write(postBuffer, 0, postBuffer.Length);
+            requestStream.Close();
 
             try
             {

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using GALRIVIO.JsonWebService;
 using Xunit;
@@ -57,11 +60,12 @@ namespace JsonWebService.Tests
         }
 
         [Fact]
-        public void MyHttpClientKeepsOneConnectionForGetsAndPosts()
+        public async Task MyHttpClientKeepsOneConnectionForGetsAndPosts()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "note.txt"), "the file");
+            string note = new string('n', 70000); // larger than the 60 KiB buffer
+            File.WriteAllText(Path.Combine(folder, "note.txt"), note);
             HashSet<string> connections = new HashSet<string>();
             using TestServer ts = new TestServer(request =>
             {
@@ -72,7 +76,9 @@ namespace JsonWebService.Tests
 
             MyHttpClient client = new MyHttpClient("127.0.0.1", ts.Port);
             Assert.Equal("GET Ann ", client.GetResponse("/api/echo?name=Ann"));
-            Assert.Equal("the file", client.GetResponse("/note.txt"));
+            Task<string> file = Task.Run(() => client.GetResponse("/note.txt"));
+            Assert.Same(file, await Task.WhenAny(file, Task.Delay(5000)));
+            Assert.Equal(note, await file);
             client.Methode = "POST";
             client.Content = "{\"x\":1}";
             Assert.Equal("POST  {\"x\":1}", client.GetResponse("/api/echo"));
@@ -89,6 +95,25 @@ namespace JsonWebService.Tests
             Task<string> again = Task.Run(() => client.GetResponse("/api/echo?name=Ann"));
             Assert.Same(again, await Task.WhenAny(again, Task.Delay(5000)));
             Assert.Null(await again);
+        }
+
+        [Fact]
+        public async Task GetResponseReadsAReplyThatComesInPiecesAndEndsEarly()
+        {
+            TcpListener fake = new TcpListener(IPAddress.Loopback, 0);
+            fake.Start();
+            MyHttpClient client = new MyHttpClient("127.0.0.1", ((IPEndPoint)fake.LocalEndpoint).Port);
+            Task<string> reply = Task.Run(() => client.GetResponse("/"));
+            using (TcpClient server = fake.AcceptTcpClient())
+            {
+                server.GetStream().Read(new byte[1000]);
+                server.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n"));
+                Thread.Sleep(100);
+                server.GetStream().Write(Encoding.ASCII.GetBytes("Content-Length: 10\r\n\r\nabc"));
+            }
+            fake.Stop();
+            Assert.Same(reply, await Task.WhenAny(reply, Task.Delay(5000)));
+            Assert.Equal("abc", await reply);
         }
 
         [Theory]

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using GALRIVIO.JsonWebService;
 using Xunit;
@@ -39,12 +41,19 @@ namespace JsonWebService.Tests
             Assert.Equal("yes", reply.Headers.GetValues("X-Reply").Single());
             Assert.Equal("{\"ok\":true}", await reply.Content.ReadAsStringAsync());
 
-            // a body over 1 KiB sent after "100 Continue", as curl does
-            string big = new string('x', 2000);
+            // a body larger than the 60 KiB buffer, sent after "100 Continue", as curl does
+            string big = new string('x', 70000);
             post = new HttpRequestMessage(HttpMethod.Post, "big") { Content = new StringContent(big) };
             post.Headers.ExpectContinue = true;
             http.Send(post);
             Assert.Equal("POST|big|||" + big, seen);
+
+            // headers that come in two pieces
+            using TcpClient raw = ts.Connect();
+            raw.GetStream().Write(Encoding.ASCII.GetBytes("POST /split HTTP/1.1\r\n"));
+            Thread.Sleep(100);
+            TestServer.Send(raw, "Content-Length: 3\r\n\r\nabc");
+            Assert.Equal("POST|split|||abc", seen);
 
             reply = http.Send(new HttpRequestMessage(HttpMethod.Get, "gone"));
             Assert.Equal(HttpStatusCode.NotFound, reply.StatusCode);
@@ -78,6 +87,9 @@ namespace JsonWebService.Tests
             reply = http.Send(range);
             Assert.Equal("text/css", reply.Content.Headers.ContentType.MediaType);
             Assert.Equal("456789", await reply.Content.ReadAsStringAsync());
+            range = new HttpRequestMessage(HttpMethod.Get, "a.css");
+            range.Headers.Add("Range", "bytes=1-3");
+            Assert.Equal("123", await http.Send(range).Content.ReadAsStringAsync());
 
             Assert.Equal("Sorry resource is not exists", await http.GetStringAsync("missing.txt"));
             using TcpClient raw = ts.Connect();
@@ -97,6 +109,11 @@ namespace JsonWebService.Tests
             using TcpClient close = ts.Connect();
             Assert.NotNull(TestServer.Send(close, "GET /a HTTP/1.1\r\nConnection: close\r\n\r\n").Contents);
             Assert.True(TestServer.ClosedByServer(close));
+
+            using TcpClient cut = ts.Connect(); // ends in the middle of its body
+            cut.GetStream().Write(Encoding.ASCII.GetBytes("POST /a HTTP/1.1\r\nContent-Length: 10\r\n\r\nabc"));
+            cut.Client.Shutdown(SocketShutdown.Send);
+            Assert.True(TestServer.ClosedByServer(cut));
         }
 
         [Fact]

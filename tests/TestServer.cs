@@ -6,9 +6,6 @@ using System.Threading;
 using GALRIVIO.JsonWebService;
 using Xunit;
 
-// AdminServer's keep-alive flag is static: servers of two tests must not overlap.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace JsonWebService.Tests
 {
     /// <summary>
