@@ -101,7 +101,7 @@ namespace GALRIVIO.JsonWebService
 
                         if (!Processor.Process(request))
                         {
-                            bool filePreset = false;
+                            bool filePresent = false;
                             if (string.IsNullOrEmpty(request.UriC))
                             {
                                 request.UriC = "index.html";
@@ -190,12 +190,12 @@ namespace GALRIVIO.JsonWebService
                                         {
                                             request.Write(buff);
                                         }
-                                        filePreset = true;
+                                        filePresent = true;
                                     } // end use strm
                                     break; // break fore each paths
                                 }
                             }
-                            if (!filePreset)
+                            if (!filePresent)
                             {
                                 request.Write("Sorry resource is not exists");
                             }
