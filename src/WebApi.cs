@@ -27,23 +27,21 @@ namespace GALRIVIO.JsonWebService
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ServerAddress + uri);
             request.Method = "POST";
-            request.ContentLength = System.Text.Encoding.UTF8.GetByteCount(data);
+            request.ContentLength = Encoding.UTF8.GetByteCount(data);
             request.ContentType = "application/x-www-form-urlencoded";
             request.KeepAlive = true;
             Stream requestStream = request.GetRequestStream();
-            byte[] postBuffer = System.Text.Encoding.UTF8.GetBytes(data);
+            byte[] postBuffer = Encoding.UTF8.GetBytes(data);
             requestStream.Write(postBuffer, 0, postBuffer.Length);
             requestStream.Close();
 
             try
             {
                 WebResponse response = request.GetResponse();
-                string responseResult;
                 using (StreamReader responseStream = new StreamReader(response.GetResponseStream()))
                 {
-                    responseResult = responseStream.ReadToEnd();
+                    return responseStream.ReadToEnd();
                 }
-                return responseResult;
             }
             catch{}
             return "";
